@@ -24,7 +24,9 @@ namespace SerialControlApp
             Application.EnableVisualStyles();
             // Must be called before any window is created.
             Application.SetCompatibleTextRenderingDefault(false);
+#if NETCOREAPP
             Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
         }
     }
 }
