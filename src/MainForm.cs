@@ -99,9 +99,10 @@ namespace SerialControlApp
 
             try
             {
-                // Only the baud rate is set. Data bits, parity and stop bits keep the SerialPort
-                // defaults of 8, none and one.
-                serialPort = new SerialPort(comboBoxPorts.SelectedItem.ToString(), 115200);
+                // Only the baud rate and the read timeout are set. Data bits, parity and stop bits
+                // keep the SerialPort defaults of 8, none and one. A device that does not answer
+                // makes a read throw after 500 ms instead of blocking the UI for good.
+                serialPort = new SerialPort(comboBoxPorts.SelectedItem.ToString(), 115200) { ReadTimeout = 500 };
                 serialPort.Open();
                 buttonConnect.Text = "CLOSE";
                 labelStatus.Text = "Connected";
@@ -256,7 +257,14 @@ namespace SerialControlApp
             cmd[4] = (byte)raw;
             cmd[5] = CalcChecksum(cmd); // 前五位相加
 
-            serialPort.Write(cmd, 0, 6);
+            try
+            {
+                serialPort.Write(cmd, 0, 6);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("串口写入失败: " + ex.Message);
+            }
         }
 
         private void SyncAllSwitchStates()
@@ -274,7 +282,7 @@ namespace SerialControlApp
                 Thread.Sleep(50);
 
                 byte[] resp = new byte[14];
-                serialPort.Read(resp, 0, 14);
+                ReadReply(resp);
 
                 // Reply layout: byte 2 echoes 0x08, bytes 3..9 are the seven switches, and bytes
                 // 10..12 are the PWM values for channels 13..15.
@@ -387,7 +395,7 @@ namespace SerialControlApp
                 Thread.Sleep(50);
 
                 byte[] resp = new byte[expectedLength];
-                serialPort.Read(resp, 0, expectedLength);
+                ReadReply(resp);
 
                 return resp;
             }
@@ -453,7 +461,7 @@ namespace SerialControlApp
                 Thread.Sleep(50);
 
                 byte[] resp = new byte[8];
-                serialPort.Read(resp, 0, 8);
+                ReadReply(resp);
 
                 if (resp[2] == sensorId)
                 {
@@ -485,7 +493,7 @@ namespace SerialControlApp
                 Thread.Sleep(50);
 
                 byte[] resp = new byte[8];
-                serialPort.Read(resp, 0, 8);
+                ReadReply(resp);
 
                 if (resp[2] == sensorId)
                 {
@@ -498,6 +506,15 @@ namespace SerialControlApp
             {
                 targetLabel.Text = labelPrefix + ": 读取失败";
             }
+        }
+
+        private void ReadReply(byte[] resp)
+        {
+            // Read returns the bytes that have arrived so far, so it is called until the reply is
+            // whole. Under Mono it returns 0 once the device is gone, and that ends the reply.
+            int read = 0, count;
+            while (read < resp.Length && (count = serialPort.Read(resp, read, resp.Length - read)) > 0)
+                read += count;
         }
 
         // ✅ 校验和计算

@@ -3,12 +3,15 @@
 
 It plays the hub on a pseudo-terminal linked at --port (a name that Mono's
 SerialPort.GetPortNames() lists), prints that path, then prints each frame that
-it receives as hex, one a line, and answers as src/MainForm.cs expects.
+it receives as hex, one a line, and answers as src/MainForm.cs expects. With
+--reply-delay it sends each answer in two halves that many seconds apart, as a
+slow link does.
 """
 import argparse
 import os
 import signal
 import sys
+import time
 import tty
 
 
@@ -29,6 +32,7 @@ def main():
     parser.add_argument('--temp', type=float, default=20)
     parser.add_argument('--humidity', type=float, default=50)
     parser.add_argument('--current', type=float, default=1)
+    parser.add_argument('--reply-delay', type=float, default=0)
     args = parser.parse_args()
 
     # Hundredths, with the offsets that MainForm takes off again.
@@ -65,13 +69,19 @@ def main():
                     continue
                 print(text, flush=True)
                 command, index, value = request[2], request[3], request[4]
+                reply = b''
                 if command == 0x01 and index < len(outputs):
                     outputs[index] = value
                 elif command == 0x08:
-                    os.write(master, frame([0x24, 0x0E, 0x08] + outputs))
+                    reply = frame([0x24, 0x0E, 0x08] + outputs)
                 elif command in sensors:
                     raw = int(round(sensors[command] * 100))
-                    os.write(master, frame([0x24, 0x08, command] + list(raw.to_bytes(4, 'big', signed=True))))
+                    reply = frame([0x24, 0x08, command] + list(raw.to_bytes(4, 'big', signed=True)))
+                if reply and args.reply_delay:
+                    os.write(master, reply[:len(reply) // 2])
+                    time.sleep(args.reply_delay)
+                    reply = reply[len(reply) // 2:]
+                os.write(master, reply)
     except KeyboardInterrupt:
         pass
     finally:

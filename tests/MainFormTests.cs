@@ -11,8 +11,8 @@ using Xunit;
 namespace SerialControlApp.Tests
 {
     /// <summary>
-    /// Runs stubs/hub_device.py on its own port for the whole run and collects the frames that it
-    /// prints.
+    /// Runs stubs/hub_device.py on its own port for the whole run, or on another port for one
+    /// test, and collects the frames that it prints.
     /// </summary>
     public class Hub : IDisposable
     {
@@ -20,17 +20,19 @@ namespace SerialControlApp.Tests
         private readonly Process process;
         private readonly BlockingCollection<string> lines = new BlockingCollection<string>();
 
-        public Hub()
+        public Hub() : this(Port) { }
+
+        internal Hub(string port, string options = "")
         {
             string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/hub_device.py");
-            process = Process.Start(new ProcessStartInfo("python3", $"\"{Path.GetFullPath(script)}\" --port {Port}")
+            process = Process.Start(new ProcessStartInfo("python3", $"\"{Path.GetFullPath(script)}\" --port {port} {options}")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             });
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
             process.BeginOutputReadLine();
-            Assert.True(lines.TryTake(out string port, 10000) && port == Port, "the hub stand-in did not start");
+            Assert.True(lines.TryTake(out string started, 10000) && started == port, "the hub stand-in did not start");
         }
 
         /// <summary>The frames received since the last call, once the stand-in has been quiet for 0.5 s.</summary>
@@ -42,15 +44,20 @@ namespace SerialControlApp.Tests
             return frames;
         }
 
+        /// <summary>Sends the stand-in a signal: STOP and CONT pause and resume it as a device that stops answering.</summary>
+        public void Signal(string name) => Process.Start("kill", $"-{name} {process.Id}").WaitForExit();
+
         public void Dispose()
         {
-            Process.Start("kill", process.Id.ToString()).WaitForExit();
+            if (!process.HasExited)
+                Signal("TERM");
             process.WaitForExit(5000);
         }
     }
 
     public class MainFormTests : IClassFixture<Hub>, IDisposable
     {
+        private const string OtherPort = "/dev/ttyUSB8";
         private static readonly string[] Switches = { "DC1", "DC2", "DC3", "DC4", "DC5", "USB1-3", "USB4-6" };
         private static readonly string[] SensorRequests =
         {
@@ -76,12 +83,12 @@ namespace SerialControlApp.Tests
             hub.Received();
         }
 
-        private MainForm Open(bool connect = true)
+        private MainForm Open(bool connect = true, string port = Hub.Port)
         {
             var form = new MainForm();
             forms.Add(form);
             form.Show();
-            Single<ComboBox>(form, c => true).SelectedItem = Hub.Port;
+            Single<ComboBox>(form, c => true).SelectedItem = port;
             if (connect)
             {
                 Click(Button(form, "Connect"));
@@ -110,18 +117,20 @@ namespace SerialControlApp.Tests
             slider.Parent.Controls[slider.Parent.Controls.GetChildIndex(slider) + 1].Text;
 
         /// <summary>Moves a slider as a drag does: a new Value, then its Scroll event.</summary>
-        private static void Drag(TrackBar slider, int value)
+        private static void Drag(TrackBar slider, int value, int boxes = 0) => Expect(() =>
         {
             slider.Value = value;
             typeof(TrackBar).GetMethod("OnScroll", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(slider, new object[] { EventArgs.Empty });
-        }
+        }, boxes);
+
+        private static void Click(Button button, int boxes = 0) => Expect(button.PerformClick, boxes);
 
         /// <summary>
-        /// Clicks the button, closes each message box that it shows (a box is a Form in OpenForms under
+        /// Runs the action, closes each message box that it shows (a box is a Form in OpenForms under
         /// Mono, closed by a timer that ticks in its modal loop) and asserts how many there were.
         /// </summary>
-        private static void Click(Button button, int boxes = 0)
+        private static void Expect(Action action, int boxes)
         {
             int shown = 0;
             using (var timer = new Timer { Interval = 200 })
@@ -135,7 +144,7 @@ namespace SerialControlApp.Tests
                     }
                 };
                 timer.Start();
-                button.PerformClick();
+                action();
             }
             Assert.Equal(boxes, shown);
         }
@@ -169,6 +178,21 @@ namespace SerialControlApp.Tests
             Click(Button(form, "Connect"), boxes: 1);
             Assert.NotNull(Button(form, "Connect"));
             Assert.Empty(hub.Received());
+        }
+
+        [Fact]
+        public void ConnectToAHubThatDoesNotAnswerShowsTheFailure()
+        {
+            using (var mute = new Hub(OtherPort))
+            {
+                var form = Open(connect: false, port: OtherPort);
+                mute.Signal("STOP");
+                var resume = new System.Threading.Thread(() => { System.Threading.Thread.Sleep(5000); mute.Signal("CONT"); });
+                // Without a read timeout, Connect waits for the reply until the stand-in resumes, and shows no box.
+                resume.Start();
+                Click(Button(form, "Connect"), boxes: 1);
+                resume.Join();
+            }
         }
 
         [Fact]
@@ -211,6 +235,17 @@ namespace SerialControlApp.Tests
         }
 
         [Fact]
+        public void SliderOnAnUnpluggedHubShowsTheFailure()
+        {
+            using (var unplugged = new Hub(OtherPort))
+            {
+                var form = Open(port: OtherPort);
+                unplugged.Dispose();
+                Drag(Slider(form, 13), 100, boxes: 1);
+            }
+        }
+
+        [Fact]
         public void UpdateStateShowsTheDeviceState()
         {
             var reader = Open();
@@ -237,6 +272,18 @@ namespace SerialControlApp.Tests
             Assert.Equal("HUMI: 50.0 %", LabelText(form, "HUMI"));
             Assert.Equal("DEW: 9.26 ℃", LabelText(form, "DEW"));
             Assert.Equal("POWER: 0.46 W", LabelText(form, "POWER"));
+        }
+
+        [Fact]
+        public void UpdateSensorReadsSlowRepliesWhole()
+        {
+            using (new Hub(OtherPort, "--reply-delay 0.2"))
+            {
+                var form = Open(port: OtherPort);
+                Click(Button(form, "UPDATE SENSOR"));
+                Assert.Equal("VOLTAGE: 12.00 V", LabelText(form, "VOLTAGE"));
+                Assert.Equal("POWER: 0.46 W", LabelText(form, "POWER"));
+            }
         }
 
         [Fact]
