@@ -110,8 +110,8 @@ namespace SerialControlApp
                 // The switches are synced first, then the sensors are read once, so the buttons
                 // and labels match the device before the first 10 s tick.
                 SyncAllSwitchStates();
-                buttonReadSensors_Click(null, null); // ✅ 立即读取一次
-                sensorTimer.Start(); // ✅ 启动定时器，每10秒更新
+                buttonReadSensors_Click(null, null); // 立即读取一次
+                sensorTimer.Start(); // 启动定时器，每10秒更新
             }
             catch (Exception ex)
             {
@@ -133,7 +133,7 @@ namespace SerialControlApp
             if (!EnsureConnected()) return;
             if (!(sender is Button btn)) return;
 
-            int channel = Convert.ToInt32(btn.Tag); // ✅ Tag 是 6~12
+            int channel = Convert.ToInt32(btn.Tag); // Tag 是 6~12
             // Tags 6..12 map to dcStates indices 0..6.
             int index = channel - 6;                // 映射成 dcStates[0~6]
 
@@ -225,13 +225,13 @@ namespace SerialControlApp
         void WriteDCState(int channel, bool state)
         {
             // Channels 6..12 become device indices 0..6.
-            byte value = (byte)(channel - 6); // ✅ 值即通道序号
+            byte value = (byte)(channel - 6); // 值即通道序号
             byte[] cmd = new byte[6];
             cmd[0] = 0x24;
             cmd[1] = 0x06;
             cmd[2] = 0x01;
             cmd[3] = value;
-            cmd[4] = (byte)(state ? 0xFF : 0x00); // ✅ 明确开关状态
+            cmd[4] = (byte)(state ? 0xFF : 0x00); // 明确开关状态
             // This equals CalcChecksum for both states. Off: 0x2B + idx. On: 0x2B + idx + 0xFF =
             // 298 + idx, and 298 + idx mod 255 gives 43 + idx.
             cmd[5] = (byte)(0x2B + (channel - 6)); // CRC = 固定帧和 + 通道号
@@ -286,9 +286,9 @@ namespace SerialControlApp
 
                 // Reply layout: byte 2 echoes 0x08, bytes 3..9 are the seven switches, and bytes
                 // 10..12 are the PWM values for channels 13..15.
-                if (resp[2] == 0x08) // ✅ 设备返回的是同步帧
+                if (resp[2] == 0x08) // 设备返回的是同步帧
                 {
-                    // ✅ 同步 7 个开关状态（索引 3~9）
+                    // 同步 7 个开关状态（索引 3~9）
                     for (int i = 0; i < 7; i++)
                     {
                         bool state = resp[3 + i] != 0;
@@ -296,7 +296,7 @@ namespace SerialControlApp
                         UpdateDCButtonAppearance(dcButtons[i], state);
                     }
 
-                    // ✅ 同步 PWM 值（索引 10 = 通道13，11 = 通道14，12 = 通道15）
+                    // 同步 PWM 值（索引 10 = 通道13，11 = 通道14，12 = 通道15）
                     foreach (TrackBar slider in Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<TrackBar>()).Where(b => b.Tag != null))
                     {
                         // This relies on CreateGroupPanel adding each panel straight to the form's
@@ -517,7 +517,7 @@ namespace SerialControlApp
                 read += count;
         }
 
-        // ✅ 校验和计算
+        // 校验和计算
         private byte CalcChecksum(byte[] cmd)
         {
             // Bytes 0..4 are summed. A sum above 255 is reduced mod 255, for example 298 → 43,
@@ -623,7 +623,7 @@ namespace SerialControlApp
                 Location = new Point(150, 28),
                 Size = new Size(80, 30),
                 Text = "Connect",
-                ForeColor = Color.White, // ✅ 白色文字
+                ForeColor = Color.White, // 白色文字
             };
             labelStatus = new Label { Location = new Point(250, 32), Size = new Size(120, 23), Text = "Close", ForeColor = Color.White };
             buttonConnect.Click += new EventHandler(buttonConnect_Click);
@@ -659,7 +659,7 @@ namespace SerialControlApp
             this.ResumeLayout(false);
         }
 
-        // ✅ 创建分区样式面板
+        // 创建分区样式面板
         private Panel CreateGroupPanel(string title, Point location, Size size)
         {
             Panel panel = new Panel
@@ -755,7 +755,7 @@ namespace SerialControlApp
             return label;
         }
 
-        // ✅ 顶栏拖拽事件
+        // 顶栏拖拽事件
         private void TopPanel_MouseDown(object sender, MouseEventArgs e)
         {
             if (e.Button == MouseButtons.Left)
